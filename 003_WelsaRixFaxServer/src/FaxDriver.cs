@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using GartaRix.MsFax.Service.AppCode;
 using WelsaRix.Common;
 using WelsaRix.Services;
 

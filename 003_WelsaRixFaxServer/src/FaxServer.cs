@@ -1,7 +1,6 @@
 using System;
 
-using FaxDriver;
-using FaxDriver.Event;
+using WelsaRix.Common;
 
 namespace WelsaRix.FaxServer
 {

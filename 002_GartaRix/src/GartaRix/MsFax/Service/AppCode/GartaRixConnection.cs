@@ -2,6 +2,7 @@ namespace GartaRix.MsFax.Service.AppCode {
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using System.Configuration;
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.IO;
@@ -29,7 +30,7 @@ namespace GartaRix.MsFax.Service.AppCode {
         /// In seconds; zero or less keeps the HttpWebRequest default.
         /// </summary>
         private int _timeout = 0;
-        private const string EFAX_API_URL = "https://api.cloudfax.example/web/api";
+        private static readonly string EFAX_API_URL = ConfigurationManager.AppSettings["GartaRixApiUrl"] ?? "https://api.cloudfax.example/web/api";
 
         public GartaRixConnection() {}
 
