@@ -489,7 +489,7 @@ namespace WelsaRix.FaxServer
             [DllImport("FaxDriver.Brooktrout.dll")]
             public static extern int CancelFax(int channel);
             [DllImport("FaxDriver.Brooktrout.dll")]
-            public static extern int GetChannelInfo(int channel, ChannelInfo info);
+            public static extern int GetChannelInfo(int channel, [In, Out] ChannelInfo info);
             [DllImport("FaxDriver.Brooktrout.dll")]
             public static extern int SetChannelInfo(int channel, ChannelInfo info, StatusCallback statusCallback);
             [DllImport("FaxDriver.Brooktrout.dll")]
@@ -529,7 +529,7 @@ namespace WelsaRix.FaxServer
             [DllImport("FaxDriver.Eicon.dll")]
             public static extern int CancelFax(int channel);
             [DllImport("FaxDriver.Eicon.dll")]
-            public static extern int GetChannelInfo(int channel, ChannelInfo info);
+            public static extern int GetChannelInfo(int channel, [In, Out] ChannelInfo info);
             [DllImport("FaxDriver.Eicon.dll")]
             public static extern int SetChannelInfo(int channel, ChannelInfo info, StatusCallback statusCallback);
             [DllImport("FaxDriver.Eicon.dll")]
