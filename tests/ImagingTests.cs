@@ -1,0 +1,135 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using BitMiracle.LibTiff.Classic;
+using WelsaRix.FaxServer.Imaging;
+using ImageConverter = WelsaRix.FaxServer.Imaging.ImageConverter;
+using Xunit;
+
+public class ImagingTests
+{
+    static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "imaging-tests")).FullName;
+    const string TwoPages = "%!PS\n/Helvetica findfont 24 scalefont setfont\n72 700 moveto (One) show showpage\n72 700 moveto (Two) show showpage\n";
+
+    static string Write(string name, string text)
+    {
+        string path = Path.Combine(Dir, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    static int Tag(Tiff t, TiffTag tag) => t.GetField(tag)[0].ToInt();
+
+    static string MakeTiff(string name, int yRes, int rowsPerStrip)
+    {
+        string path = Path.Combine(Dir, name);
+        using (Tiff tif = Tiff.Open(path, "w"))
+        {
+            tif.SetField(TiffTag.IMAGEWIDTH, 1728);
+            tif.SetField(TiffTag.IMAGELENGTH, 64);
+            tif.SetField(TiffTag.BITSPERSAMPLE, 1);
+            tif.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+            tif.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
+            tif.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
+            tif.SetField(TiffTag.XRESOLUTION, 204.0);
+            tif.SetField(TiffTag.YRESOLUTION, (double)yRes);
+            tif.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
+            tif.SetField(TiffTag.ROWSPERSTRIP, rowsPerStrip);
+            byte[] row = new byte[216];
+            for (int y = 0; y < 64; y++)
+            {
+                row[y] = 0xF0;
+                tif.WriteScanline(row, y);
+            }
+        }
+        return path;
+    }
+
+    [Fact]
+    public void PrintStreamGoesThroughPcl6()
+    {
+        string tif = Path.Combine(Dir, "ps.tif");
+        Assert.Equal(2, new FaxDocumentServer().ConvertDocument(Write("doc.ps", TwoPages), tif));
+        using (Tiff t = Tiff.Open(tif, "r"))
+        {
+            Assert.Equal(2, t.NumberOfDirectories());
+            Assert.Equal((int)Compression.CCITTFAX3, Tag(t, TiffTag.COMPRESSION));
+        }
+    }
+
+    [Fact]
+    public void PdfGoesThroughConverterWithItsSettings()
+    {
+        string pdf = Path.Combine(Dir, "doc.pdf"), tif = Path.Combine(Dir, "pdf.tif");
+        Process.Start("gs", $"-q -dBATCH -dNOPAUSE -sDEVICE=pdfwrite -sOutputFile={pdf} {Write("src.ps", TwoPages)}").WaitForExit();
+        var server = new FaxDocumentServer { OutputFileType = OutputFileTypes.TiffG4Normal, OutputResolution = OutputResolutions.Normal };
+        Assert.Equal(2, server.ConvertDocument(pdf, tif));
+        using (Tiff t = Tiff.Open(tif, "r"))
+        {
+            Assert.Equal(2, t.NumberOfDirectories());
+            Assert.Equal((int)Compression.CCITTFAX4, Tag(t, TiffTag.COMPRESSION));
+            Assert.Equal(1728, Tag(t, TiffTag.IMAGEWIDTH));
+            Assert.Equal(98, Tag(t, TiffTag.YRESOLUTION));
+        }
+    }
+
+    [Fact]
+    public void OneTextDocument()
+    {
+        Assert.Equal(1, new FaxDocumentServer().ConvertDocuments(new[] { Write("doc.txt", "Hello\nfax\n") }, Path.Combine(Dir, "txt.tif")));
+    }
+
+    [Fact]
+    public void ConverterRefusals()
+    {
+        var server = new FaxDocumentServer();
+        string tif = Path.Combine(Dir, "bad.tif");
+        Assert.Equal("document could not be read", Assert.Throws<Exception>(() => server.ConvertDocument(Write("bad.pdf", "%PDF-1.4\nnot a pdf\n"), tif)).Message);
+        Assert.Throws<Exception>(() => server.ConvertDocument(Path.Combine(Dir, "missing.txt"), tif));
+        server.OutputFileType = OutputFileTypes.Dcx;
+        Assert.Equal("output file type not supported", Assert.Throws<Exception>(() => server.ConvertDocument(Write("ok.txt", "x"), tif)).Message);
+    }
+
+    [Fact]
+    public void ColourImageBecomesFaxImage()
+    {
+        string png = Path.Combine(Dir, "colour.png");
+        using (var bmp = new Bitmap(600, 300, PixelFormat.Format24bppRgb))
+        {
+            bmp.SetResolution(300, 300);
+            using (Graphics g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.Yellow);
+                g.FillRectangle(Brushes.Black, 0, 0, 300, 150);
+                g.FillRectangle(Brushes.DarkBlue, 300, 150, 300, 150);
+            }
+            bmp.Save(png, ImageFormat.Png);
+        }
+        using (var src = new Bitmap(png))
+        using (Bitmap fax = ImageConverter.ConvertImage(src))
+        {
+            Assert.Equal(1728, fax.Width);
+            Assert.Equal(PixelFormat.Format1bppIndexed, fax.PixelFormat);
+            Assert.Equal(204, fax.HorizontalResolution);
+            Assert.Equal(196, fax.VerticalResolution);
+            Assert.Equal(Color.Black.ToArgb(), fax.GetPixel(100, 100).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), fax.GetPixel(1700, 100).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), fax.GetPixel(1700, 800).ToArgb());
+        }
+    }
+
+    [Fact]
+    public void TiffResolutionAndStrips()
+    {
+        string multi = MakeTiff("multi.tif", 98, 8), single = Path.Combine(Dir, "single.tif");
+        Assert.True(ImageConverter.IsLowRes(multi));
+        Assert.False(ImageConverter.IsLowRes(MakeTiff("fine.tif", 196, 64)));
+        Assert.True(ImageConverter.IsMultiStrip(multi));
+        Assert.True(ImageConverter.ConvertToSingleStrip(multi, single));
+        Assert.False(ImageConverter.IsMultiStrip(single));
+        using (Tiff t = Tiff.Open(single, "r"))
+            Assert.Equal(1, t.NumberOfStrips());
+    }
+}
