@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using BitMiracle.LibTiff.Classic;
 using GartaRix.Client;
 using GartaRix.Enrollment;
 using GartaRix.MsFax.Service.AppCode;
@@ -23,25 +22,7 @@ public class ConnectionTests : IDisposable
         _server.Start();
         _token = new GartaRixClient().CreateDeviceEnrollment("T", new DeviceEnrollment { Id = "dev1", Profile = "p" }).DeviceToken;
         _con = new GartaRixConnection("dev1", _token);
-        using (Tiff t = Tiff.Open(_tif, "w"))
-        {
-            for (int p = 0; p < 2; p++)
-            {
-                t.SetField(TiffTag.IMAGEWIDTH, 1728);
-                t.SetField(TiffTag.IMAGELENGTH, 50);
-                t.SetField(TiffTag.BITSPERSAMPLE, 1);
-                t.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-                t.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
-                t.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
-                t.SetField(TiffTag.ROWSPERSTRIP, 50);
-                t.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
-                t.SetField(TiffTag.PAGENUMBER, p, 2);
-                byte[] row = new byte[216];
-                row[p] = 0xFF;
-                for (int r = 0; r < 50; r++) t.WriteScanline(row, r);
-                t.WriteDirectory();
-            }
-        }
+        TestFiles.Tiff(_tif, 2);
     }
 
     public void Dispose() => _server.Stop();

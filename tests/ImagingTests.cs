@@ -22,31 +22,6 @@ public class ImagingTests
 
     static int Tag(Tiff t, TiffTag tag) => t.GetField(tag)[0].ToInt();
 
-    static string MakeTiff(string name, int yRes, int rowsPerStrip)
-    {
-        string path = Path.Combine(Dir, name);
-        using (Tiff tif = Tiff.Open(path, "w"))
-        {
-            tif.SetField(TiffTag.IMAGEWIDTH, 1728);
-            tif.SetField(TiffTag.IMAGELENGTH, 64);
-            tif.SetField(TiffTag.BITSPERSAMPLE, 1);
-            tif.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-            tif.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISWHITE);
-            tif.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
-            tif.SetField(TiffTag.XRESOLUTION, 204.0);
-            tif.SetField(TiffTag.YRESOLUTION, (double)yRes);
-            tif.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
-            tif.SetField(TiffTag.ROWSPERSTRIP, rowsPerStrip);
-            byte[] row = new byte[216];
-            for (int y = 0; y < 64; y++)
-            {
-                row[y] = 0xF0;
-                tif.WriteScanline(row, y);
-            }
-        }
-        return path;
-    }
-
     [Fact]
     public void PrintStreamGoesThroughPcl6()
     {
@@ -123,9 +98,9 @@ public class ImagingTests
     [Fact]
     public void TiffResolutionAndStrips()
     {
-        string multi = MakeTiff("multi.tif", 98, 8), single = Path.Combine(Dir, "single.tif");
+        string multi = TestFiles.Tiff(Path.Combine(Dir, "multi.tif"), 1, 8, 98), single = Path.Combine(Dir, "single.tif");
         Assert.True(ImageConverter.IsLowRes(multi));
-        Assert.False(ImageConverter.IsLowRes(MakeTiff("fine.tif", 196, 64)));
+        Assert.False(ImageConverter.IsLowRes(TestFiles.Tiff(Path.Combine(Dir, "fine.tif"), 1)));
         Assert.True(ImageConverter.IsMultiStrip(multi));
         Assert.True(ImageConverter.ConvertToSingleStrip(multi, single));
         Assert.False(ImageConverter.IsMultiStrip(single));

@@ -11,10 +11,10 @@ static class TestFiles
     public static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
     /// <summary>
-    /// Writes a black-and-white fax TIFF (1728 wide, 204x196 dpi) of the given pages; the rows
+    /// Writes a black-and-white fax TIFF (1728 wide, 204 dpi across) of the given pages; the rows
     /// per strip make each page several strips when stripRows is below the page's height.
     /// </summary>
-    public static string Tiff(string path, int pages, int stripRows = 100)
+    public static string Tiff(string path, int pages, int stripRows = 100, double yResolution = 196)
     {
         using (Tiff tiff = BitMiracle.LibTiff.Classic.Tiff.Open(path, "w"))
         {
@@ -29,7 +29,7 @@ static class TestFiles
                 tiff.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
                 tiff.SetField(TiffTag.ROWSPERSTRIP, stripRows);
                 tiff.SetField(TiffTag.XRESOLUTION, 204.0);
-                tiff.SetField(TiffTag.YRESOLUTION, 196.0);
+                tiff.SetField(TiffTag.YRESOLUTION, yResolution);
                 tiff.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.INCH);
                 tiff.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
                 tiff.SetField(TiffTag.PAGENUMBER, page, pages);
