@@ -3,11 +3,10 @@ namespace GartaRix.Enrollment {
 
     public static class GartaRixEnrollment {
         /// <summary>
-        /// An enrollment token is one word: empty or blank tokens, or tokens with spaces, are
-        /// invalid.
+        /// A missing or blank enrollment token is invalid; the service judges the rest.
         /// </summary>
         public static bool IsValid(string token) {
-            return !String.IsNullOrWhiteSpace(token) && token.IndexOfAny(new[] { ' ', '\t', '\r', '\n' }) < 0;
+            return !String.IsNullOrWhiteSpace(token);
         }
     }
 
