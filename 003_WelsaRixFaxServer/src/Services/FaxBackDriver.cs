@@ -51,8 +51,8 @@ namespace WelsaRix.Services
         {
             try
             {
-                return CallText("POST", "send?number=" + Uri.EscapeDataString(faxJob.Number) + "&pages=" +
-                    GartaRixConnection.GetPageCount(faxJob.File), File.ReadAllBytes(faxJob.File));
+                return CallText("POST", "send?number=" + Uri.EscapeDataString(faxJob.Number) + "&pages=" + faxJob.Pages,
+                    File.ReadAllBytes(faxJob.File));
             }
             catch (WebException)
             {

@@ -64,8 +64,8 @@ namespace WelsaRix.Services
 
         protected abstract bool Connect(string serviceAddress, string account, string user, string password);
         /// <summary>
-        /// Sends the job's file to its number; returns the service's id of the fax, or null with
-        /// the job's result set.
+        /// Sends the job's file (its Pages counted) to its number; returns the service's id of the
+        /// fax, or null with the job's result set.
         /// </summary>
         protected abstract string Send(FaxJob faxJob);
         protected abstract FaxResult GetStatus(string id, out int pagesDelivered);
@@ -108,7 +108,8 @@ namespace WelsaRix.Services
         {
             if (channel < 0 || channel >= ChannelCount)
                 return faxJob.Result = FaxResult.InvalidChannel;
-            if (GartaRixConnection.GetPageCount(faxJob.File) == 0)
+            faxJob.Pages = GartaRixConnection.GetPageCount(faxJob.File);
+            if (faxJob.Pages == 0)
                 return faxJob.Result = FaxResult.InvalidOrMissingFile;
 
             lock (_jobs)
