@@ -30,8 +30,7 @@ namespace GartaRix.MsFax.Service.AppCode {
             String ReceiveFile,String pagesReceived,String remoteId,String referredId,String faxResult)
         {
                                
-            // BaseDirectory normally ends with a separator, so "xfax" is appended directly.
-            String xFaxDir = AppDomain.CurrentDomain.BaseDirectory + "xfax";
+            String xFaxDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xfax");
             String fileName = Path.GetFileName(ReceiveFile);
             
             // If the directory cannot be created, no XML is written and the TIFF stays where it
@@ -150,7 +149,7 @@ namespace GartaRix.MsFax.Service.AppCode {
                 // Only the file name is kept, so both files keep their names in the archive.
                 string fileDir = Path.GetFileName(filename);
                 string xmlFile = fileDir + ".xml";
-                string archiveDir = AppDomain.CurrentDomain.BaseDirectory + "xfax\\archive";
+                string archiveDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xfax\\archive");
 
                 CheckDirectoryExist(archiveDir);
 
