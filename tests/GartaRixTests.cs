@@ -97,8 +97,8 @@ public class GartaRixTests : IDisposable
 
     /// <summary>
     /// Starts the service in console mode, drops a fax into the incoming folder and waits until
-    /// it is archived or the wait ends; then Enter stops the service. (The program runs in its own
-    /// process: the test host's base directory lacks the separator that the service's paths need.)
+    /// it is archived or the wait ends; then Enter stops the service. The program runs in its own
+    /// process, as it is started.
     /// </summary>
     private static void Receive(string caller, Func<bool> done)
     {
