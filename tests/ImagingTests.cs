@@ -32,6 +32,8 @@ public class ImagingTests
             Assert.Equal(2, t.NumberOfDirectories());
             Assert.Equal((int)Compression.CCITTFAX3, Tag(t, TiffTag.COMPRESSION));
         }
+        File.Delete(tif);
+        Assert.Throws<Exception>(() => new FaxDocumentServer().ConvertDocument(Write("empty.ps", "%!PS\n"), tif));
     }
 
     [Fact]
@@ -63,6 +65,8 @@ public class ImagingTests
         string tif = Path.Combine(Dir, "bad.tif");
         Assert.Equal("document could not be read", Assert.Throws<Exception>(() => server.ConvertDocument(Write("bad.pdf", "%PDF-1.4\nnot a pdf\n"), tif)).Message);
         Assert.Throws<Exception>(() => server.ConvertDocument(Path.Combine(Dir, "missing.txt"), tif));
+        Assert.Throws<Exception>(() => server.ConvertDocuments(new[] { Write("ok.txt", "x"), Path.Combine(Dir, "bad.pdf") }, tif));
+        Assert.Equal(OutputFileTypes.TiffG3Normal, server.OutputFileType);
         server.OutputFileType = OutputFileTypes.Dcx;
         Assert.Equal("output file type not supported", Assert.Throws<Exception>(() => server.ConvertDocument(Write("ok.txt", "x"), tif)).Message);
     }

@@ -236,13 +236,15 @@ namespace WelsaRix.FaxServer.Imaging
             {
                 if (IsPrintStream(inputFile))
                 {
-                    return ConvertPrintStream(inputFile, outputFile);
+                    this._retCode = ConvertPrintStream(inputFile, outputFile);
                 }
                 else if (IsFaxImage(inputFile, ref pageCount, ref convert))
                 {
                     if (convert)
                     {
-                        FaxDocumentServer.ConvertImageFile(inputFile, outputFile);
+                        // Nothing is written when the first page cannot be converted.
+                        if (FaxDocumentServer.ConvertImageFile(inputFile, outputFile) == 0)
+                            pageCount = 0;
                     }
                     else
                     {
@@ -251,7 +253,6 @@ namespace WelsaRix.FaxServer.Imaging
                     // The page count read from the source is reported even when the image is
                     // converted, because ConvertImageFile's own count is not used.
                     this._retCode = pageCount;
-                    return pageCount;
                 }
                 else
                 {
@@ -311,6 +312,7 @@ namespace WelsaRix.FaxServer.Imaging
                         if (delFile != null)
                             File.Delete(delFile);
                     }
+                    _docServer.outputFileType = (short)outputType;
                     throw new Exception("internal conversion error");
                 }
 
@@ -321,6 +323,7 @@ namespace WelsaRix.FaxServer.Imaging
                         if (delFile != null)
                             File.Delete(delFile);
                     }
+                    _docServer.outputFileType = (short)outputType;
                     throw new Exception(_docServer.get_ErrorString((short)this._retCode));
                 }
                 ++documentIndex;
@@ -466,6 +469,7 @@ namespace WelsaRix.FaxServer.Imaging
 
             if (converted == null)
             {
+                faxImage.Dispose();
                 return 0;
             }
             if (converted != faxImage)
@@ -573,9 +577,9 @@ namespace WelsaRix.FaxServer.Imaging
             {
                 int len = 0;
                 bool found = false;
-                // The match restarts from zero on any mismatch without rechecking the current
-                // byte, so a signature that directly follows a partial match of itself can be
-                // missed.
+                // On a mismatch the current byte is checked again as the signature's first
+                // character, so a signature that directly follows a partial match of itself
+                // is found.
                 for (int i = 0; i < (int)buffer.Length; i++)
                 {
                     if (language[len] == (char)buffer[i])
@@ -589,7 +593,7 @@ namespace WelsaRix.FaxServer.Imaging
                     }
                     else
                     {
-                        len = 0;
+                        len = (language[0] == (char)buffer[i]) ? 1 : 0;
                     }
                 }
 
@@ -629,8 +633,13 @@ namespace WelsaRix.FaxServer.Imaging
 
                 Process pclProcess = Process.Start(pclExe, pclParams);
 
-                // ten minutes should be enough
-                pclProcess.WaitForExit(600 * 1000);
+                // ten minutes should be enough; a renderer still running then is stopped and the
+                // conversion fails
+                if (!pclProcess.WaitForExit(600 * 1000))
+                {
+                    pclProcess.Kill();
+                    throw new Exception("print stream conversion timed out");
+                }
 
                 // count pages
                 try

@@ -143,6 +143,7 @@ namespace WelsaRix.FaxServer.Imaging
                 // header, so the resolution is copied back from the scaled bitmap.
                 Bitmap bmp = ConvertPixelFormat(targetBitmap, 1);
                 bmp.SetResolution(targetBitmap.HorizontalResolution, targetBitmap.VerticalResolution);
+                targetBitmap.Dispose();
                 return bmp;
             }
             catch
