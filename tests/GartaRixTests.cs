@@ -96,11 +96,11 @@ public class GartaRixTests : IDisposable
     }
 
     /// <summary>
-    /// Starts the service in console mode, drops a fax into the incoming folder and waits until
+    /// Starts the service in console mode, drops a fax for each caller into the incoming folder and waits until
     /// it is archived or the wait ends; then Enter stops the service. The program runs in its own
     /// process, as it is started.
     /// </summary>
-    private static void Receive(string caller, Func<bool> done)
+    private static void Receive(Func<bool> done, params string[] callers)
     {
         ProcessStartInfo start = new ProcessStartInfo("mono", "GartaRix.MsFax.Service.exe /console");
         start.WorkingDirectory = TestFiles.BaseDirectory;
@@ -108,7 +108,7 @@ public class GartaRixTests : IDisposable
         start.RedirectStandardInput = true;
         using (Process service = Process.Start(start))
         {
-            if (caller != null)
+            foreach (string caller in callers)
             {
                 string incoming = Path.Combine(TestFiles.BaseDirectory, "incoming");
                 Directory.CreateDirectory(incoming);
@@ -126,7 +126,7 @@ public class GartaRixTests : IDisposable
     {
         string message;
         Assert.True(Enroll("ACME", "sales", "T", out message));
-        Receive("5551234", () => Files("xfax/archive").Length == 2);
+        Receive(() => Files("xfax/archive").Length == 2, "5551234");
 
         string[] archived = Files("xfax/archive");
         Assert.Equal(2, archived.Length);
@@ -141,6 +141,27 @@ public class GartaRixTests : IDisposable
     }
 
     [Fact]
+    public void NeverPostsAQueuedFaxWithAnotherFaxsData()
+    {
+        string message;
+        Assert.True(Enroll("ACME", "sales", "T", out message));
+        Directory.CreateDirectory(Path.Combine(TestFiles.BaseDirectory, "xfax"));
+        TestFiles.Tiff(Path.Combine(TestFiles.BaseDirectory, "xfax", "queued.tif"), 1);
+        Receive(() =>
+        {
+            if (Files("xfax/archive").Length < 4) return false;
+            System.Threading.Thread.Sleep(1000); // the service finishes the queue it is working through
+            return true;
+        }, "5551234", "5555678");
+        Assert.Equal(new[] { "queued.tif" }, Files("xfax"));
+        Assert.Equal(4, Files("xfax/archive").Length);
+
+        GartaRixConfiguration config = LoadConfig();
+        var faxes = new GartaRixConnection(config.Service.User, config.Service.Password).GetUnreadFaxList();
+        Assert.Equal(new[] { "5551234", "5555678" }, faxes.Select(f => f.CallingNumber).OrderBy(n => n));
+    }
+
+    [Fact]
     public void KeepsRefusedFaxesQueuedUntilTheCredentialsAreGood()
     {
         GartaRixConfiguration config = LoadConfig();
@@ -148,14 +169,14 @@ public class GartaRixTests : IDisposable
         config.Service.Password = "secret";
         config.Save(null);
 
-        Receive("5550000", () => Files("xfax").Length == 2);
+        Receive(() => Files("xfax").Length == 2, "5550000");
         System.Threading.Thread.Sleep(1000);
         Assert.Equal(2, Files("xfax").Length);
         Assert.Empty(Files("xfax/archive"));
 
         string message;
         Assert.True(Enroll("ACME", "sales", "T", out message));
-        Receive(null, () => Files("xfax/archive").Length == 2);
+        Receive(() => Files("xfax/archive").Length == 2);
         Assert.Equal(2, Files("xfax/archive").Length);
         Assert.Empty(Files("xfax"));
     }

@@ -79,8 +79,7 @@ namespace GartaRix.MsFax.Service.AppCode {
         }
 
         /// <summary>
-        /// Returns the body only for 200 OK. For any other success status the body is not read, and
-        /// the previous Response value is returned.
+        /// Returns the body of any success status; for 204 No Content that is an empty string.
         /// </summary>
         public string Request(string url, string method, object postData) {
             url = GetUrl(url);
@@ -143,7 +142,7 @@ namespace GartaRix.MsFax.Service.AppCode {
             _statusCode = resp.StatusCode;
 
             using (Stream respStream = resp.GetResponseStream()) {
-                if (resp.StatusCode == HttpStatusCode.OK) {
+                if ((int)resp.StatusCode / 100 == 2) {
                     using (StreamReader reader = new StreamReader(respStream, Encoding.UTF8)) {
                         _response = reader.ReadToEnd();
                         reader.Close();

@@ -5,8 +5,8 @@ namespace GartaRix.MsFax.Service.AppCode {
     using log4net;
     
     /// <summary>
-    /// FaxXMLReader fills the public fields and ProcessQueue then posts them. Values carry over
-    /// between files, so a failed read leaves the previous file's data in place.
+    /// FaxXMLReader fills the public fields and ProcessQueue then posts them. Each read starts from
+    /// null, so a failed read leaves no earlier file's data in place.
     /// </summary>
     class ReceiveHandler {
 
@@ -101,8 +101,7 @@ namespace GartaRix.MsFax.Service.AppCode {
                 Console.WriteLine("Processing: " + fileName);
                 log.Info("Processing: " + fileName);
 
-                // The reader swallows its errors, so the fields may be null or still hold earlier
-                // values.
+                // The reader swallows its errors, so the fields it could not read are null.
                 FaxXMLReader(fileName + ".xml");
 
                 // send the fax image to the API
@@ -200,6 +199,8 @@ namespace GartaRix.MsFax.Service.AppCode {
 
         public void FaxXMLReader(String ReceivedXML)
         {
+            _CalledNumber = _CallingNumber = _ConnectSpeed = _ReceiveFile = _ConnectTime = null;
+            _PagesReceived = _RemoteId = _ReferredId = _FaxResult = null;
             try
             {
                 XmlDocument doc = new XmlDocument();
