@@ -96,9 +96,9 @@ public class GartaRixTests : IDisposable
     }
 
     /// <summary>
-    /// Starts the service in console mode, drops a fax for each caller into the incoming folder and waits until
-    /// it is archived or the wait ends; then Enter stops the service. The program runs in its own
-    /// process, as it is started.
+    /// Starts the service in console mode, drops a fax for each caller into the incoming folder and
+    /// waits until done holds or the wait ends; then Enter stops the service. The program runs in its
+    /// own process, as it is started.
     /// </summary>
     private static void Receive(Func<bool> done, params string[] callers)
     {

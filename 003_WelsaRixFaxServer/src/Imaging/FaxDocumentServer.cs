@@ -251,7 +251,7 @@ namespace WelsaRix.FaxServer.Imaging
                         File.Copy(inputFile, outputFile, true);
                     }
                     // The page count read from the source is reported even when the image is
-                    // converted, because ConvertImageFile's own count is not used.
+                    // converted; ConvertImageFile's own count only tells whether it failed.
                     this._retCode = pageCount;
                 }
                 else
@@ -323,7 +323,6 @@ namespace WelsaRix.FaxServer.Imaging
                         if (delFile != null)
                             File.Delete(delFile);
                     }
-                    _docServer.outputFileType = (short)outputType;
                     throw new Exception(_docServer.get_ErrorString((short)this._retCode));
                 }
                 ++documentIndex;
