@@ -15,7 +15,7 @@ namespace WelsaRix.FaxServer
         private const string InvalidDriverExceptionMsg = "Invalid or unsupported driver specified.";
 
         private FaxDriverType _driverType;
-        private GartaRixDriver _efax;
+        private GartaRixDriver _gartarix;
         private FaxBackDriver _faxback;
 
         #region Properties
@@ -35,7 +35,7 @@ namespace WelsaRix.FaxServer
                 switch (_driverType)
                 {
                     case FaxDriverType.GartaRix:
-                        _efax.SendEvent = value;
+                        _gartarix.SendEvent = value;
                         break;
                     case FaxDriverType.FaxBack:
                         _faxback.SendEvent = value;
@@ -50,7 +50,7 @@ namespace WelsaRix.FaxServer
                 switch (_driverType)
                 {
                     case FaxDriverType.GartaRix:
-                        _efax.ReceiveEvent = value;
+                        _gartarix.ReceiveEvent = value;
                         break;
                     case FaxDriverType.FaxBack:
                         _faxback.ReceiveEvent = value;
@@ -65,7 +65,7 @@ namespace WelsaRix.FaxServer
                 switch (_driverType)
                 {
                     case FaxDriverType.GartaRix:
-                        _efax.ServicePath = value;
+                        _gartarix.ServicePath = value;
                         break;
                     case FaxDriverType.FaxBack:
                         _faxback.ServicePath = value;
@@ -125,7 +125,7 @@ namespace WelsaRix.FaxServer
             switch (_driverType)
             {
                 case FaxDriverType.GartaRix:
-                    _efax = new GartaRixDriver();
+                    _gartarix = new GartaRixDriver();
                     break;
                 case FaxDriverType.FaxBack:
                     _faxback = new FaxBackDriver();
@@ -163,7 +163,7 @@ namespace WelsaRix.FaxServer
             switch (_driverType)
             {
                 case FaxDriverType.GartaRix:
-                    return _efax.Start(serviceAddress, account, user, password);
+                    return _gartarix.Start(serviceAddress, account, user, password);
                 case FaxDriverType.FaxBack:
                     return _faxback.Start(serviceAddress, account, user, password);
                 default:
@@ -179,7 +179,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.Stop();
                 case FaxDriverType.GartaRix:
-                    return _efax.Stop();
+                    return _gartarix.Stop();
                 case FaxDriverType.FaxBack:
                     return _faxback.Stop();
                 default:
@@ -198,7 +198,7 @@ namespace WelsaRix.FaxServer
                     Brooktrout.Suspend();
                     break;
                 case FaxDriverType.GartaRix:
-                    _efax.Suspend();
+                    _gartarix.Suspend();
                     break;
                 case FaxDriverType.FaxBack:
                     _faxback.Suspend();
@@ -213,7 +213,7 @@ namespace WelsaRix.FaxServer
                     Brooktrout.Resume();
                     break;
                 case FaxDriverType.GartaRix:
-                    _efax.Resume();
+                    _gartarix.Resume();
                     break;
                 case FaxDriverType.FaxBack:
                     _faxback.Resume();
@@ -229,7 +229,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetServiceDependencies();
                 case FaxDriverType.GartaRix:
-                    return _efax.ServiceDependencies;
+                    return _gartarix.ServiceDependencies;
                 case FaxDriverType.FaxBack:
                     return _faxback.ServiceDependencies;
                 default:
@@ -296,7 +296,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetChannelCount();
                 case FaxDriverType.GartaRix:
-                    return _efax.Channels;
+                    return _gartarix.Channels;
                 case FaxDriverType.FaxBack:
                     return _faxback.Channels;
                 default:
@@ -312,7 +312,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetModuleCount();
                 case FaxDriverType.GartaRix:
-                    return _efax.Modules;
+                    return _gartarix.Modules;
                 case FaxDriverType.FaxBack:
                     return _faxback.Modules;
                 default:
@@ -328,7 +328,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetActiveChannelCount();
                 case FaxDriverType.GartaRix:
-                    return _efax.ActiveChannels;
+                    return _gartarix.ActiveChannels;
                 case FaxDriverType.FaxBack:
                     return _faxback.ActiveChannels;
                 default:
@@ -344,7 +344,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetDriverUtilization();
                 case FaxDriverType.GartaRix:
-                    return _efax.Utilization;
+                    return _gartarix.Utilization;
                 case FaxDriverType.FaxBack:
                     return _faxback.Utilization;
                 default:
@@ -376,7 +376,7 @@ namespace WelsaRix.FaxServer
             switch (_driverType)
             {
                 case FaxDriverType.GartaRix:
-                    return _efax.SendFax(channel, ref faxJob, wait);
+                    return _gartarix.SendFax(channel, ref faxJob, wait);
                 case FaxDriverType.FaxBack:
                     return _faxback.SendFax(channel, ref faxJob, wait);
                 default:
@@ -392,7 +392,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.CancelFax(channel);
                 case FaxDriverType.GartaRix:
-                    return _efax.CancelFax(channel);
+                    return _gartarix.CancelFax(channel);
                 case FaxDriverType.FaxBack:
                     return _faxback.CancelFax(channel);
                 default:
@@ -412,7 +412,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetChannelInfo(channel, info);
                 case FaxDriverType.GartaRix:
-                    return _efax.GetChannelInfo(channel, ref info);
+                    return _gartarix.GetChannelInfo(channel, ref info);
                 case FaxDriverType.FaxBack:
                     return _faxback.GetChannelInfo(channel, ref info);
                 default:
@@ -428,7 +428,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.SetChannelInfo(channel, info, statusCallback);
                 case FaxDriverType.GartaRix:
-                    return _efax.SetChannelInfo(channel, info, statusCallback);
+                    return _gartarix.SetChannelInfo(channel, info, statusCallback);
                 case FaxDriverType.FaxBack:
                     return _faxback.SetChannelInfo(channel, info, statusCallback);
                 default:
@@ -444,7 +444,7 @@ namespace WelsaRix.FaxServer
                 case FaxDriverType.Eicon:
                     return Eicon.GetModuleInfo(module, info);
                 case FaxDriverType.GartaRix:
-                    return _efax.GetModuleInfo(module, ref info);
+                    return _gartarix.GetModuleInfo(module, ref info);
                 case FaxDriverType.FaxBack:
                     return _faxback.GetModuleInfo(module, ref info);
                 default:

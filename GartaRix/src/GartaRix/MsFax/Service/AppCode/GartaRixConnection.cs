@@ -30,7 +30,7 @@ namespace GartaRix.MsFax.Service.AppCode {
         /// In seconds; zero or less keeps the HttpWebRequest default.
         /// </summary>
         private int _timeout = 0;
-        private static readonly string EFAX_API_URL = ConfigurationManager.AppSettings["GartaRixApiUrl"] ?? "https://api.cloudfax.example/web/api";
+        private static readonly string GARTARIX_API_URL = ConfigurationManager.AppSettings["GartaRixApiUrl"] ?? "https://api.cloudfax.example/web/api";
 
         public GartaRixConnection() {}
 
@@ -43,7 +43,7 @@ namespace GartaRix.MsFax.Service.AppCode {
         }
 
         public string ServiceAddress {
-            get { return EFAX_API_URL; }
+            get { return GARTARIX_API_URL; }
         }
 
         public int Timeout {
@@ -71,11 +71,11 @@ namespace GartaRix.MsFax.Service.AppCode {
 
         /// <summary>
         /// Either form gives one slash: "account?a=status" and "/account?a=status" both become
-        /// EFAX_API_URL + "/account?a=status". An empty string throws IndexOutOfRangeException.
+        /// GARTARIX_API_URL + "/account?a=status". An empty string throws IndexOutOfRangeException.
         /// </summary>
         public string GetUrl(string url) {
-            if (url[0] != '/') return EFAX_API_URL + "/" + url;
-            return EFAX_API_URL + url;
+            if (url[0] != '/') return GARTARIX_API_URL + "/" + url;
+            return GARTARIX_API_URL + url;
         }
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace GartaRix.MsFax.Service.AppCode {
         /// Returns 1 only when the API accepted the fax and both files were archived. Otherwise it
         /// returns 0, exceptions included. fileName is the TIFF path, and its XML sits beside it.
         /// </summary>
-        public int ProcessQueue(GartaRixConnection ef, string fileName) {
+        public int ProcessQueue(GartaRixConnection connection, string fileName) {
             int iQueue = 0;
             try
             {
@@ -105,7 +105,7 @@ namespace GartaRix.MsFax.Service.AppCode {
                 FaxXMLReader(fileName + ".xml");
 
                 // send the fax image to the API
-                FaxStatus status = ef.PostReceivedFax(_CalledNumber,_CallingNumber,_ConnectSpeed,_ConnectTime,fileName,
+                FaxStatus status = connection.PostReceivedFax(_CalledNumber,_CallingNumber,_ConnectSpeed,_ConnectTime,fileName,
                     _PagesReceived,_RemoteId,_ReferredId);
 
                
@@ -146,17 +146,17 @@ namespace GartaRix.MsFax.Service.AppCode {
             try
             {
                 // Only the file name is kept, so both files keep their names in the archive.
-                string fileDir = Path.GetFileName(filename);
-                string xmlFile = fileDir + ".xml";
+                string tiffName = Path.GetFileName(filename);
+                string xmlFile = tiffName + ".xml";
                 string archiveDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "xfax\\archive");
 
                 CheckDirectoryExist(archiveDir);
 
                 // If a file of that name is already archived, nothing moves and no error is
                 // raised. The TIFF moves first, so if the XML move fails the two files are split.
-                if (!File.Exists(archiveDir + "\\" + fileDir))
+                if (!File.Exists(archiveDir + "\\" + tiffName))
                 {
-                    File.Move(filename, archiveDir + "\\" + fileDir);
+                    File.Move(filename, archiveDir + "\\" + tiffName);
                     File.Move(filename + ".xml", archiveDir + "\\" + xmlFile);
                 }
             }
