@@ -35,7 +35,7 @@ namespace GartaRix.Config
             // leave fewer, but at least 16 remain only if at most six were removed, so
             // Substring(0, 16) throws when more are stripped.
             string value = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace("+", "").Replace("/", "");
-            string deviceId = "" + prefix.ToUpper() + "." + value.Substring(0, 16).ToUpper();
+            string deviceId = prefix.ToUpper() + "." + value.Substring(0, 16).ToUpper();
 
             DeviceEnrollment enrollment = new DeviceEnrollment()
             {

@@ -385,7 +385,7 @@ namespace WelsaRix.FaxServer.Imaging
                 // TIFF SHORT values are stored little-endian here, so the low byte comes first;
                 // for example bytes 04 00 give 4, meaning CCITT4. If the tag is missing,
                 // compression stays -1 and the file is not treated as a fax image.
-                compression = (int)(propItem.Value[1] << 8 | propItem.Value[0]);
+                compression = propItem.Value[1] << 8 | propItem.Value[0];
             }
             catch (Exception)
             {
@@ -579,7 +579,7 @@ namespace WelsaRix.FaxServer.Imaging
                 // On a mismatch the current byte is checked again as the signature's first
                 // character, so a signature that directly follows a partial match of itself
                 // is found.
-                for (int i = 0; i < (int)buffer.Length; i++)
+                for (int i = 0; i < buffer.Length; i++)
                 {
                     if (language[len] == (char)buffer[i])
                     {
@@ -665,10 +665,10 @@ namespace WelsaRix.FaxServer.Imaging
                 renderJob.Function = PstFnRenderToFile;
 
                 // This asks for CCITT4 at 200x200 dpi and the standard 1728-pixel fax width.
-                renderJob.Compression = 4;
+                renderJob.Compression = TiffCompressionCCITT4;
                 renderJob.HorizontalResolution = 200;
                 renderJob.VerticalResolution = 200;
-                renderJob.PageWidth = 1728;
+                renderJob.PageWidth = FaxPageWidth;
 
                 renderJob.InputFile = Path.GetFullPath(inputFile);
                 renderJob.OutputFile = Path.GetFullPath(outputFile);

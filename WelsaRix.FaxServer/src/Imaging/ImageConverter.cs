@@ -103,8 +103,8 @@ namespace WelsaRix.FaxServer.Imaging
                     // Keeps the physical aspect ratio while forcing fax width. For a 2550x3300
                     // page at 300 dpi, the height is 3300/300*1728 / (2550/300) = 11*1728/8.5,
                     // about 2236.
-                    targetRect.Height = (int)(((float)bitmap.Height / (float)bitmap.VerticalResolution * (float)FaxPixelWidth) /
-                                                      ((float)bitmap.Width / (float)bitmap.HorizontalResolution));
+                    targetRect.Height = (int)((bitmap.Height / bitmap.VerticalResolution * FaxPixelWidth) /
+                                                      (bitmap.Width / bitmap.HorizontalResolution));
                 }
                 else
                 {
@@ -197,7 +197,7 @@ namespace WelsaRix.FaxServer.Imaging
                 int rowsPerStrip = image.Height;
                 try
                 {
-                    pi = image.GetPropertyItem(278);    // kSTAG_RowsPerStrip
+                    pi = image.GetPropertyItem((int)TiffTag.ROWSPERSTRIP);
                     // Only the low two bytes are read, little-endian. For example, bytes 0x10,0x00
                     // give 16 rows per strip.
                     rowsPerStrip = (pi.Value[1] << 8) | pi.Value[0];
@@ -244,8 +244,8 @@ namespace WelsaRix.FaxServer.Imaging
                     // Each row is rounded up to a multiple of 8 pixels before dividing by 8. For
                     // example, width 1728 gives 216 bytes per row.
                     bi.biSizeImage = (uint)((((width + 7) & 0xFFFFFFF8) * height) / 8);// the size, in bytes, of the image (can be set to 0 for BI_RGB bitmaps)
-                    bi.biXPelsPerMeter = (int)1000000;  // the horizontal resolution, in pixels-per-meter, of the target device for the bitmap (an application can use this value to select a bitmap from a resource group that best matches the characteristics of the current device)
-                    bi.biYPelsPerMeter = (int)1000000;  // the vertical resolution, in pixels-per-meter, of the target device for the bitmap
+                    bi.biXPelsPerMeter = 1000000;  // the horizontal resolution, in pixels-per-meter, of the target device for the bitmap (an application can use this value to select a bitmap from a resource group that best matches the characteristics of the current device)
+                    bi.biYPelsPerMeter = 1000000;  // the vertical resolution, in pixels-per-meter, of the target device for the bitmap
                     // The palette has 2 entries for 1bpp and 256 for 8bpp.
                     uint PaletteSize = ((uint)1 << bpp);
                     bi.biClrUsed = PaletteSize;    // the number of color indexes that are actually used by the bitmap, if this value is zero, the bitmap uses the maximum number of colors corresponding to the value of the biBitCount member for the compression mode specified by biCompression  
@@ -269,7 +269,7 @@ namespace WelsaRix.FaxServer.Imaging
                     IntPtr DDBbits;
                     // The bits pointer is not used here. The pixels are filled by the BitBlt
                     // below.
-                    IntPtr DIBHandle = CreateDIBSection((IntPtr)0, ref bi, DIB_RGB_COLORS, out DDBbits, IntPtr.Zero, 0);
+                    IntPtr DIBHandle = CreateDIBSection(IntPtr.Zero, ref bi, DIB_RGB_COLORS, out DDBbits, IntPtr.Zero, 0);
 
                     IntPtr screenDC = GetDC(IntPtr.Zero);
 
@@ -461,7 +461,7 @@ namespace WelsaRix.FaxServer.Imaging
         /// </summary>
         private static void writeStrip(Tiff image, byte[] stripsData, int count, bool encoded)
         {
-            if (encoded == true)
+            if (encoded)
                 image.WriteEncodedStrip(0, stripsData, count);
             else
                 image.WriteRawStrip(0, stripsData, count);
@@ -473,7 +473,7 @@ namespace WelsaRix.FaxServer.Imaging
         /// </summary>
         private static uint MAKERGB(int r, int g, int b)
         {
-            return ((uint)(((byte)(b) | ((int)((byte)(r)) << 8)) | (((int)(byte)(g)) << 16)));
+            return (uint)((byte)b | (byte)r << 8 | (byte)g << 16);
         }
     }
 }

@@ -526,7 +526,7 @@ namespace GartaRix.MsFax.Service.AppCode {
 
                 return status;
 
-            } catch { ; }
+            } catch { }
 
             return null;
         }
@@ -556,7 +556,7 @@ namespace GartaRix.MsFax.Service.AppCode {
 
                 return fr;
 
-            } catch { ; }
+            } catch { }
 
             return null;
         }
