@@ -9,7 +9,7 @@ using GartaRix.Enrollment;
 using GartaRix.MsFax.Service.AppCode;
 using Xunit;
 
-// Issue 4: GartaRixConnection against the hosted fax web API of the stand-in server.
+// GartaRixConnection against the hosted fax web API of the stand-in server.
 public class ConnectionTests : IDisposable
 {
     readonly StandInServer.Server _server;
